@@ -28,16 +28,16 @@ namespace ELLEDEX.Monitor.Common.Scheduling
                 {
                     long days = Period.Between(startDate, lowerBoundDate, PeriodUnits.Days).Days;
                     long diff = ((days/schedule.Frequency) + 1)*schedule.Frequency;
-                    result = startDate.Plus(Period.FromDays(diff));
+                    result = startDate.Plus(Period.FromDays((int)diff));
                 }
             }
             else if (ScheduleFrequencyIntervalType.WEEKLY == fInterval)
             {
-                while (!IsWeekdayChecked(result.IsoDayOfWeek, schedule.FrequencySubinterval))
+                while (!IsWeekdayChecked(result.DayOfWeek, schedule.FrequencySubinterval))
                 {
                     result = result.PlusDays(1);
 
-                    if ((result.IsoDayOfWeek == IsoDayOfWeek.Monday) && (schedule.Frequency > 1))
+                    if ((result.DayOfWeek == IsoDayOfWeek.Monday) && (schedule.Frequency > 1))
                         result = result.PlusWeeks(schedule.Frequency - 1);
                 }
 
@@ -45,14 +45,14 @@ namespace ELLEDEX.Monitor.Common.Scheduling
 
                 if (weeks > schedule.Frequency)
                 {
-                    result = result.Plus(Period.FromWeeks((weeks/schedule.Frequency)*schedule.Frequency));
+                    result = result.Plus(Period.FromWeeks((int)(weeks/schedule.Frequency)*schedule.Frequency));
                 }
 
-                while (!IsWeekdayChecked(result.IsoDayOfWeek, schedule.FrequencySubinterval) || (result <= lowerBoundDate))
+                while (!IsWeekdayChecked(result.DayOfWeek, schedule.FrequencySubinterval) || (result <= lowerBoundDate))
                 {
                     result = result.PlusDays(1);
 
-                    if ((result.IsoDayOfWeek == IsoDayOfWeek.Monday) && (schedule.Frequency > 1))
+                    if ((result.DayOfWeek == IsoDayOfWeek.Monday) && (schedule.Frequency > 1))
                         result = result.PlusWeeks(schedule.Frequency - 1);
                 }
             }
@@ -142,7 +142,7 @@ namespace ELLEDEX.Monitor.Common.Scheduling
                     {
                         tempDate = result;
 
-                        while (tempDate.IsoDayOfWeek != startDate.IsoDayOfWeek)
+                        while (tempDate.DayOfWeek != startDate.DayOfWeek)
                         {
                             tempDate = tempDate.PlusDays(1);
                         }
@@ -285,7 +285,7 @@ namespace ELLEDEX.Monitor.Common.Scheduling
                     else if (((int)scheduleSubInterval & 0x100) == 0x100)
                         summary.Append(ResourceStringDecoder.GetString(-735867493));
                     else
-                        summary.Append(string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867407), zonedStartDate.IsoDayOfWeek));
+                        summary.Append(string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867407), zonedStartDate.DayOfWeek));
 
                     break;
                 case 4:

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JWT;
 using JWT.Algorithms;
-using JWT.Builder;
 using ELLEDEX.Monitor.Types;
 using ELLEDEX.Monitor.Types.Exceptions;
 

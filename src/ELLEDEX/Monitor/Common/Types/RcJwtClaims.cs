@@ -41,5 +41,12 @@ namespace ELLEDEX.Monitor.Common.Types
         public const string CLAIM_TOTAL_CONNECTIONS_LIMIT = "tscl";
 
         public const string CLAIM_IS_FIPS_COMPLIANT = "ifc";
+
+        public const string CLAIM_ISSUER = "iss";
+        public const string CLAIM_AUDIENCE = "aud";
+        public const string CLAIM_NOT_BEFORE_DATE_TIME = "nbf";
+        public const string CLAIM_TIMESTAMP = "ts";
+        public const string CLAIM_PASSWORD_HASH = "pwdh";
+        public const string CLAIM_CLAIMS = "clms";
     }
 }
