@@ -7,6 +7,7 @@ using ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers;
 using ELLEDEX.Monitor.CommandHandlers.Automation.Services;
 using ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session;
 using ELLEDEX.Monitor.CommandHandlers.Utils;
+using ELLEDEX.Monitor.Types;
 using ELLEDEX.Monitor.Types.Automation.Enums;
 using SystemInterface.IO;
 using SystemInterface.Microsoft.Win32;

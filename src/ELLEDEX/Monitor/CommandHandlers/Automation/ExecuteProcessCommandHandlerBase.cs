@@ -1,4 +1,5 @@
 using ELLEDEX.Monitor.CommandHandlers.Communication;
+using ELLEDEX.Monitor.Types;
 using ELLEDEX.Monitor.Types.Automation;
 using System;
 using System.Diagnostics;

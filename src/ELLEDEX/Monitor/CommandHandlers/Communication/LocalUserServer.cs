@@ -388,7 +388,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
             // The earlier of ten minutes and the dialog timeout cancels the wait; cancelling the
             // caller's token cancels it too.
             var cancellationTimer = new CancellationTokenSource(TimeSpan.FromMinutes(10));
-            cancellationTimer.CancelAfter(dialogSettings.Timeout);
+            cancellationTimer.CancelAfter(TimeSpan.FromSeconds(dialogSettings.TimeoutSeconds));
             token.Register(cancellationTimer.Cancel);
 
             var cancellationToken = cancellationTimer.Token;

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ELLEDEX.Monitor.CommandHandlers.Automation.Services;
 using ELLEDEX.Monitor.Types.Automation;
+using GetVariableParameters = ELLEDEX.Monitor.Types.Automation.GetVariableParameters;
 
 namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
 {

@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using ELLEDEX.Monitor.Types.Automation;
+using GetVariableParameters = ELLEDEX.Monitor.Types.Automation.GetVariableParameters;
 
 namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
 {

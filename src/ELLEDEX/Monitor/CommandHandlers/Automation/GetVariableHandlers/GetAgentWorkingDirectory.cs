@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ELLEDEX.Monitor.CommandHandlers.Utils;
 using ELLEDEX.Monitor.Types.Automation;
+using AgentCommandParameters = ELLEDEX.Monitor.Types.Automation.AgentCommandParameters;
 
 namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
 {

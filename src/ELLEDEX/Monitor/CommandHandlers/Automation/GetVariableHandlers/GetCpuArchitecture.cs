@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using ELLEDEX.Monitor.CommandHandlers.Automation.Services;
 using ELLEDEX.Monitor.Types;
 using ELLEDEX.Monitor.Types.Automation;
+using AgentCommandParameters = ELLEDEX.Monitor.Types.Automation.AgentCommandParameters;
 
 namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
 {

@@ -5,13 +5,6 @@ using System.Security.Principal;
 using System.Threading;
 using ELLEDEX.Monitor.Common;
 using ELLEDEX.Monitor.Types.SystemFields;
-using ELLEDEX.Utils;
-using ELLEDEX.WinApis.API;
-using ELLEDEX.WinApis.Applications;
-using ELLEDEX.WinApis.Common;
-using ELLEDEX.WinApis.DTO;
-using ELLEDEX.WinApis.Storage;
-using ELLEDEX.WinApis.Users;
 
 namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
 {
@@ -24,10 +17,10 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
             // values the API requires. If the call fails, nothing is yielded.
             if (!WTSEnumerateSessions(IntPtr.Zero, 0, 1, out hServer, out var count)) yield break;
             var ptr = hServer;
-            var size = Marshal.SizeOf(typeof(WTSSessionInfo));
+            var size = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
             for (var i = 0; i < count; i++)
             {
-                var si = (WTSSessionInfo)Marshal.PtrToStructure(ptr, typeof(WTSSessionInfo));
+                var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(ptr, typeof(WTS_SESSION_INFO));
                 // Entries are packed back to back, so each step moves the pointer by one struct
                 // size. For example, entry 2 starts at 2 × size.
                 ptr = ptr + size;
@@ -37,7 +30,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                 if (WinUtils.IsPreVistaOS())
                 {
                     var wtsUserName = null as string;
-                    if (WTSQuerySessionInformation(IntPtr.Zero, si.SessionID, WTS_INFO_CLASS.WTSUserName, out var buffer, out var _))
+                    if (WTSQuerySessionInformation(IntPtr.Zero, si.sessionId, WTS_INFO_CLASS.WTSUserName, out var buffer, out var _))
                     {
                         // The text is copied into a managed string before the native buffer is
                         // freed.
@@ -45,7 +38,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                         WTSFreeMemory(buffer);
                     }
                     var wtsDomain = null as string;
-                    if (WTSQuerySessionInformation(IntPtr.Zero, si.SessionID, WTS_INFO_CLASS.WTSDomainName, out buffer, out var _))
+                    if (WTSQuerySessionInformation(IntPtr.Zero, si.sessionId, WTS_INFO_CLASS.WTSDomainName, out buffer, out var _))
                     {
                         wtsDomain = Marshal.PtrToStringAnsi(buffer);
                         WTSFreeMemory(buffer);
@@ -58,14 +51,14 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                                 {
                                     UserName = wtsUserName,
                                     Domain = wtsDomain,
-                                    SessionId = si.SessionID
+                                    SessionId = si.sessionId
                                 };
                     }
                 }
                 else
                 {
                     WTSINFO? wtsInfo = null;
-                    if (WTSQuerySessionInformation(IntPtr.Zero, si.SessionID, WTS_INFO_CLASS.WTSSessionInfo, out var buffer, out var _))
+                    if (WTSQuerySessionInformation(IntPtr.Zero, si.sessionId, WTS_INFO_CLASS.WTSSessionInfo, out var buffer, out var _))
                     {
                         // The struct is copied out before the buffer is freed, so its fields stay
                         // valid afterwards.
@@ -83,7 +76,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                     yield return
                         new LoggedUserDetails
                             {
-                                SessionId = si.SessionID,
+                                SessionId = si.sessionId,
                                 UserName = wtsInfo.Value.UserName,
                                 Domain = wtsInfo.Value.Domain,
                                 DisplayName = null,
