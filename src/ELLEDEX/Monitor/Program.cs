@@ -50,15 +50,7 @@ namespace ELLEDEX.Monitor
         public Agent(RuntimeSettings settings, TextWriter output)
         {
             _output = output;
-
-            var builder = new ContainerBuilder();
-            builder.RegisterModule(new DependencyInjection());
-            builder.RegisterInstance(settings).As<IRuntimeSettings>();
-            builder.RegisterType<CommandTracker>().AsSelf().As<ITrackableCommandHandler>().SingleInstance();
-            builder.RegisterType<LocalUserServer>().AsSelf().As<IUserServer>().As<ILocalUserServerInternal>().SingleInstance();
-            builder.RegisterInstance(new CommandService(output)).As<ICommandService>();
-            _container = builder.Build();
-
+            _container = BuildContainer(settings, new CommandService(output));
             _tracker = _container.Resolve<CommandTracker>();
             _tracker.CommandReported += Print;
             _localUserServer = _container.Resolve<LocalUserServer>();
@@ -72,6 +64,22 @@ namespace ELLEDEX.Monitor
                 $"net.tcp://localhost:{settings.LocalUserServerPort}/LocalUserServer");
             _host.Open();
         }
+
+        /// <summary>
+        /// The command handlers as DependencyInjection registers them, with the agent's runtime pieces.
+        /// </summary>
+        public static IContainer BuildContainer(IRuntimeSettings settings, ICommandService commandService)
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new DependencyInjection());
+            builder.RegisterInstance(settings).As<IRuntimeSettings>();
+            builder.RegisterType<CommandTracker>().AsSelf().As<ITrackableCommandHandler>().SingleInstance();
+            builder.RegisterType<LocalUserServer>().AsSelf().As<IUserServer>().As<ILocalUserServerInternal>().SingleInstance();
+            builder.RegisterInstance(commandService).As<ICommandService>();
+            return builder.Build();
+        }
+
+        internal ILifetimeScope Scope => _container;
 
         /// <summary>
         /// Starts the request on its own task: a trackable command first, else a standard handler.
