@@ -166,7 +166,7 @@ namespace ELLEDEX.Monitor.Tests
         {
             var path = CreateFile("stamped.txt", "x");
             File.SetLastWriteTimeUtc(path, new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc));
-            Assert.Equal("2026-ELLEDEX-04 05:06:07", (string)GetVariable(GetVariableActionType.FileTimestamp, new { FilePath = path }));
+            Assert.Equal("2026-03-04 05:06:07", (string)GetVariable(GetVariableActionType.FileTimestamp, new { FilePath = path }));
         }
 
         [Fact]

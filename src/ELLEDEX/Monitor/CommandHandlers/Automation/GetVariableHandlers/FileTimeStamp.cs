@@ -11,7 +11,7 @@ using ELLEDEX.Monitor.Types.Automation.GetVariableParameters;
 namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
 {
     /// <summary>
-    /// Returns last write time stamp of a file in UTC and format "yyyy-ELLEDEX-dd HH:mm:ss"
+    /// Returns last write time stamp of a file in UTC and format "yyyy-MM-dd HH:mm:ss"
     /// </summary>
     public class FileTimeStamp : GetVariableHandlerBase<FilePathParameter>
     {
@@ -53,7 +53,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
             string timeStamp =
                 (fileInfo?.LastWriteTimeUtc
                  ?? throw new Exception("File has been deleted or agent does not have permission to access the file")).ToString(
-                     "yyyy-ELLEDEX-dd HH:mm:ss");
+                     "yyyy-MM-dd HH:mm:ss");
 
 
             return Task.FromResult(
