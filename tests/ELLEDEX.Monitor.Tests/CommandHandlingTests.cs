@@ -50,9 +50,7 @@ namespace ELLEDEX.Monitor.Tests
 
         private SetAgentActionStatusParameters GetVariableStatus(GetVariableActionType actionType, object parameters)
         {
-            var request = NewRequest(Command.GetVariable, new { ActionType = actionType, Identifier = "action1", Parameters = JsonConvert.SerializeObject(parameters) });
-            Assert.True(container.TryGetHandler(request, out ICommandHandler handler));
-            handler.Handle(request, service);
+            Handle(Command.GetVariable, new { ActionType = actionType, Identifier = "action1", Parameters = JsonConvert.SerializeObject(parameters) });
             var status = Assert.Single(service.Statuses);
             Assert.Equal("action1", status.Identifier);
             return status;
