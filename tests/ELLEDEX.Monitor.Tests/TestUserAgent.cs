@@ -9,7 +9,8 @@ namespace ELLEDEX.Monitor.Tests
 {
     /// <summary>
     /// A user agent connected to the start's LocalUserServer through WCF: it answers confirmations
-    /// with Answer (not at all when null) and reports each command handed to it as done.
+    /// with the answer it is given (not at all when null) and reports each command handed to it as
+    /// done.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     internal sealed class TestUserAgent : ILocalUserServerCallback, IDisposable
@@ -18,10 +19,12 @@ namespace ELLEDEX.Monitor.Tests
         public readonly List<Request> Forwarded = new List<Request>();
         private readonly DuplexChannelFactory<ILocalUserServer> factory;
         private readonly bool? answer;
+        private readonly string name;
 
         public TestUserAgent(int port, string name, bool? answer)
         {
             this.answer = answer;
+            this.name = name;
             factory = new DuplexChannelFactory<ILocalUserServer>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
                 $"net.tcp://localhost:{port}/LocalUserServer");
             Server = factory.CreateChannel();
@@ -61,6 +64,14 @@ namespace ELLEDEX.Monitor.Tests
         {
         }
 
-        public void Dispose() => factory.Abort();
+        /// <summary>
+        /// Unregisters first, as a user agent does before it exits, so the server never calls a
+        /// closed channel.
+        /// </summary>
+        public void Dispose()
+        {
+            Server.UnregisterUserAgent(name);
+            factory.Abort();
+        }
     }
 }
