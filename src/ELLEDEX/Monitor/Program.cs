@@ -147,7 +147,9 @@ namespace ELLEDEX.Monitor
         public void Dispose()
         {
             _localUserServer.StopAllUserAgents();
-            _host.Close();
+            // The user agents have been told to stop and no command is left, so the host is shut
+            // at once rather than waiting out its close timeout for a connection that lingers.
+            _host.Abort();
             _container.Dispose();
         }
 
