@@ -1,12 +1,17 @@
 // Stand-in for the agent that runs in the logged-on user's session: it registers with the agent's
 // LocalUserServer as the DOMAIN\user it is given, registers again every 5 seconds, prints each
-// callback, answers a confirmation with the yes/no it was started with, and reports a command
-// handed to it as done by this user agent (it runs nothing itself).
+// callback, answers a confirmation with the yes/no it was started with, and runs a command handed
+// to it with the agent's own handlers (not as the agent app, so it is not handed on again), then
+// reports that command's outcome and output.
 // Usage: UserAgent.exe DOMAIN\user yes|no [port]
 using System;
+using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
+using ELLEDEX.Monitor.CommandHandlers.Automation;
+using ELLEDEX.Monitor.CommandHandlers.Commands;
 using ELLEDEX.Monitor.CommandHandlers.Communication;
 using ELLEDEX.Monitor.Types;
 using Newtonsoft.Json;
@@ -17,6 +22,8 @@ namespace ELLEDEX.Monitor.UserAgent
     public class Program : ILocalUserServerCallback
     {
         private static readonly ManualResetEvent Stopped = new ManualResetEvent(false);
+        private static readonly IContainer Container =
+            Agent.BuildContainer(new UserSessionSettings(), new CommandService(TextWriter.Synchronized(Console.Out)));
         private readonly string name;
         private readonly bool answer;
         private ILocalUserServer server;
@@ -59,7 +66,17 @@ namespace ELLEDEX.Monitor.UserAgent
         public void ForwardCommand(Guid id, Request request)
         {
             Print(nameof(ForwardCommand), new { id, request });
-            Task.Run(() => server.ReportStatus(new TrackableCommandOutcome { Id = id, Outcome = true, Output = "Handled by user agent " + name }));
+            Task.Run(() =>
+            {
+                var outcome = new TrackableCommandOutcome { Id = id, Outcome = false, Output = "No command for this request" };
+                if (Container.TryGetTrackableCommand(request, id, out TrackableCommand command))
+                {
+                    command.Run();
+                    outcome.Outcome = command.Outcome;
+                    outcome.Output = command.Output;
+                }
+                server.ReportStatus(outcome);
+            });
         }
 
         public void SendMessage(string title, string message)
@@ -86,6 +103,14 @@ namespace ELLEDEX.Monitor.UserAgent
         private static void Print(string callback, object value)
         {
             Console.WriteLine(JsonConvert.SerializeObject(new { callback, value }));
+        }
+
+        /// <summary>
+        /// The user's session is not the agent app.
+        /// </summary>
+        private class UserSessionSettings : IRuntimeSettings
+        {
+            public bool IsAgentApp => false;
         }
     }
 }
