@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ELLEDEX.Monitor.CommandHandlers.Communication;
 using ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session;
 using ELLEDEX.Monitor.Types;
@@ -128,6 +129,29 @@ namespace ELLEDEX.Monitor.Tests
                 Assert.Null(LocalUserServer.GetRegisteredUserAgent("DOMAIN\\bob"));
                 Assert.Equal(0, LocalUserServer.UserAgentsCount);
             }
+        }
+
+        [Fact]
+        public void LocalUserServer_CallsTheLoggedOnUsersAgentAndRaisesItsScriptResult()
+        {
+            ILocalUserServerInternal server = LocalUserServer;
+            var results = 0;
+            server.OnSetRunScriptResultEvent += result => Interlocked.Increment(ref results);
+
+            using (var userAgent = new TestUserAgent(port, LoggedOnUser, null))
+            {
+                server.SendMessageToAllLoggedInUsers("Update", "Restarting soon");
+                Assert.True(server.RunScript(new AutomationAdHocScriptData(), new AutomationExecuteAdHocScriptParameters(), out string userAgentIdentifier));
+                Assert.Equal(LoggedOnUser, userAgentIdentifier);
+                server.StopScript(userAgentIdentifier, new AutomationStopAdHocExecutionParameters());
+                userAgent.Server.SetRunScriptResult(new AutomationAdHocExecutionResult());
+
+                // The callbacks are one-way, so they may arrive after the calls return and in any order.
+                Assert.True(SpinWait.SpinUntil(() => { lock (userAgent.Callbacks) return userAgent.Callbacks.Count == 3; }, TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { "RunScript", "SendMessage Update: Restarting soon", "StopScript" }, userAgent.Callbacks.OrderBy(s => s, StringComparer.Ordinal));
+            }
+
+            Assert.Equal(1, results);
         }
 
         [Fact]

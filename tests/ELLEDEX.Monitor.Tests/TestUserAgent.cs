@@ -9,14 +9,15 @@ namespace ELLEDEX.Monitor.Tests
 {
     /// <summary>
     /// A user agent connected to the start's LocalUserServer through WCF: it answers confirmations
-    /// with the answer it is given (not at all when null) and reports each command handed to it as
-    /// done.
+    /// with the answer it is given (not at all when null), reports each command handed to it as
+    /// done, and records the other callbacks it gets.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     internal sealed class TestUserAgent : ILocalUserServerCallback, IDisposable
     {
         public const string ReportedOutput = "done by the test agent";
         public readonly List<Request> Forwarded = new List<Request>();
+        public readonly List<string> Callbacks = new List<string>();
         private readonly DuplexChannelFactory<ILocalUserServer> factory;
         private readonly bool? answer;
         private readonly string name;
@@ -52,16 +53,16 @@ namespace ELLEDEX.Monitor.Tests
         {
         }
 
-        public void SendMessage(string title, string message)
-        {
-        }
+        public void SendMessage(string title, string message) => Record($"{nameof(SendMessage)} {title}: {message}");
 
-        public void RunScript(AutomationAdHocScriptData scriptData, AutomationExecuteAdHocScriptParameters parameters)
-        {
-        }
+        public void RunScript(AutomationAdHocScriptData scriptData, AutomationExecuteAdHocScriptParameters parameters) => Record(nameof(RunScript));
 
-        public void StopScript(AutomationStopAdHocExecutionParameters parameters)
+        public void StopScript(AutomationStopAdHocExecutionParameters parameters) => Record(nameof(StopScript));
+
+        private void Record(string callback)
         {
+            lock (Callbacks)
+                Callbacks.Add(callback);
         }
 
         /// <summary>
