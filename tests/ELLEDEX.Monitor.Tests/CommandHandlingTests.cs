@@ -317,6 +317,11 @@ namespace ELLEDEX.Monitor.Tests
             var command = Run(Command.ExecuteShell, new { CommandLine = "echo one" });
             Assert.True(command.Outcome);
             Assert.Null(command.Output);
+
+            // More output than a pipe holds does not block the process.
+            var running = Task.Run(() => Run(Command.ExecuteShell, new { CommandLine = "head -c 200000 /dev/zero" }));
+            Assert.True(running.Wait(TimeSpan.FromSeconds(30)));
+            Assert.True(running.Result.Outcome);
         }
 
         [Fact]

@@ -84,8 +84,9 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
                process.Start();
                Log(GetStartLogMessage(request));
 
-               // When output is not captured, the task returns null instead of an empty string.
-               Func<string> capture = request.CaptureOutput ? (Func<string>) (() => ReadStandardOutput(_processService.GetStandardOutput(process), cancellationTokenSource.Token)) : () => null;
+               // When output is not captured, the task drains it so the process cannot block on a
+               // full pipe, and returns null instead of an empty string.
+               Func<string> capture = request.CaptureOutput ? (Func<string>) (() => ReadStandardOutput(_processService.GetStandardOutput(process), cancellationTokenSource.Token)) : () => { _processService.GetStandardOutput(process).BaseStream.CopyTo(Stream.Null); return null; };
                var captureAsync = Task<string>.Factory.StartNew(capture, cancellationTokenSource.Token);
                // Waits on the process again after capture ends; any exception is only logged, so
                // it never reaches the caller.
@@ -140,9 +141,10 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
          while (!stdOut.EndOfStream && !cancellation.IsCancellationRequested)
          {
             var bytesRead = stdOut.ReadBlock(buffer, 0, OutputMaxLength);
-            // A short block means end of stream. For example, if the last read returns 100 chars
-            // after a full block, the result is buffer[100..] followed by buffer[0..100].
-            if (bytesRead < OutputMaxLength)
+            // A short block, or a full one that the stream ends with, is the last. For example, if
+            // the last read returns 100 chars after a full block, the result is buffer[100..]
+            // followed by buffer[0..100].
+            if (bytesRead < OutputMaxLength || stdOut.EndOfStream)
             {
                string processOutput;
                if (completedCircle)
