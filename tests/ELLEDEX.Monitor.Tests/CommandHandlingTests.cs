@@ -120,6 +120,9 @@ namespace ELLEDEX.Monitor.Tests
             service.Statuses.Clear();
             Assert.True((bool)GetVariable(GetVariableActionType.CheckRegistryKeys, new { RegistryKeys = new[] { @"HKLM\" + registryPath } }));
             service.Statuses.Clear();
+            // An absent value that is only checked as a value still lets the later entries be checked.
+            Assert.True((bool)GetVariable(GetVariableActionType.CheckRegistryKeys, new { RegistryKeys = new[] { @"HKLM\" + registryPath + @"\Missing" + ResourceStringDecoder.GetString(-735861901), @"HKLM\" + registryPath + @"\Present" } }));
+            service.Statuses.Clear();
             Assert.False((bool)GetVariable(GetVariableActionType.CheckRegistryKeys, new { RegistryKeys = new[] { @"HKLM\" + registryPath + @"\Missing" } }));
         }
 
@@ -198,11 +201,14 @@ namespace ELLEDEX.Monitor.Tests
             {
                 key.SetValue("Count", 42, RegistryValueKind.DWord);
                 key.SetValue("Bytes", new byte[] { 1, 2, 3 }, RegistryValueKind.Binary);
+                key.SetValue("Lines", new[] { "a", "b" }, RegistryValueKind.MultiString);
             }
 
             Assert.Equal("42", (string)GetVariable(GetVariableActionType.GetRegistryValue, new { RegistryValue = @"HKLM\" + registryPath + @"\Count" }));
             service.Statuses.Clear();
             Assert.Equal("AQID", (string)GetVariable(GetVariableActionType.GetRegistryValue, new { RegistryValue = @"HKEY_LOCAL_MACHINE\" + registryPath + @"\Bytes" }));
+            service.Statuses.Clear();
+            Assert.Equal("a\nb", (string)GetVariable(GetVariableActionType.GetRegistryValue, new { RegistryValue = @"HKLM\" + registryPath + @"\Lines" }));
             service.Statuses.Clear();
             Assert.Equal(JTokenType.Null, GetVariable(GetVariableActionType.GetRegistryValue, new { RegistryValue = @"HKLM\" + registryPath + @"\Missing" }).Type);
         }

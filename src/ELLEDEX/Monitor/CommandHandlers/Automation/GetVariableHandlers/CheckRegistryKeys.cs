@@ -46,7 +46,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
                // Entries ending with this suffix are only checked as values, never as whole keys.
                if (key.EndsWith(ResourceStringDecoder.GetString(-735861901)))  // as per the specification
                {
-                  return new WorkflowVariable { Value = false, Type = WorkflowVariableType.Boolean };
+                  continue;
                }
             }
 

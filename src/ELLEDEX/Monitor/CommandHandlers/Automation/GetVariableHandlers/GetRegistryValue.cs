@@ -65,10 +65,10 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
                 case byte[] binaryValue:
                     return Convert.ToBase64String(binaryValue);
 
-                // Multi-string entries are joined with no separator, so the boundaries between the
-                // original strings are lost. For example, {"a","b"} becomes "ab".
+                // Multi-string entries are joined one a line, as SetRegistry splits them. For
+                // example, {"a","b"} becomes "a\nb".
                 case string[] multilinestringValue:
-                    return string.Join(string.Empty, multilinestringValue);
+                    return string.Join("\n", multilinestringValue);
 
                 default:
                     // DWORD and QWORD values become decimal text through ToString.
