@@ -285,7 +285,7 @@ namespace ELLEDEX.Monitor.Common.Scheduling
                     else if (((int)scheduleSubInterval & 0x100) == 0x100)
                         summary.Append(ResourceStringDecoder.GetString(-735867493));
                     else
-                        summary.Append(string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867407), zonedStartDate.DayOfWeek));
+                        summary.Append(string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867407), zonedStartDate.Day));
 
                     break;
                 case 4:
