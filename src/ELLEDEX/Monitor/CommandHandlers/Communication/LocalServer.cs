@@ -735,8 +735,8 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
 
             foreach (var clientId in userAgentIdentifiers)
             {
-                UserAgent userAgent = (UserAgent)this.userAgents[clientId];
-                if (userAgent.IsActive)
+                UserAgent userAgent = this.GetRegisteredUserAgent(clientId);
+                if (userAgent != null && userAgent.IsActive)
                 {
                     return this.GetScreenshot(userAgent.Identifier);
                 }

@@ -387,9 +387,9 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             // The earlier of ten minutes and the dialog timeout cancels the wait; cancelling the
             // caller's token cancels it too.
-            var cancellationTimer = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+            using var cancellationTimer = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             cancellationTimer.CancelAfter(TimeSpan.FromSeconds(dialogSettings.TimeoutSeconds));
-            token.Register(cancellationTimer.Cancel);
+            using var registration = token.Register(cancellationTimer.Cancel);
 
             var cancellationToken = cancellationTimer.Token;
             return await GetScriptSourcedSessionAgentResponse<UserConfirmDialogSettings, bool>(operation => GetLocalUserAgentWithSession()?.Callback?.SetUserConfirmationEvent(operation), dialogSettings, cancellationToken);

@@ -23,90 +23,94 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                     yield break;
                 }
 
-                IntPtr currentSessionPtr = wtsSessionInfoPtr;
-                Int32 pInfoSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-
-                // Pre-Vista systems lack the WTSSessionInfo class, so only user and domain are
-                // read there and logon and input times stay unset.
-                bool isPreVistaOS = WinUtils.IsPreVistaOS();
-                int bytesReturned;
-
-                for (int forIdx = 0; forIdx < totalSessionCount; forIdx++)
+                try
                 {
-                    var sessionInfo = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSessionPtr, typeof(WTS_SESSION_INFO));
-                    // Entries sit back to back in one native block, so the cursor steps by the
-                    // struct size.
-                    currentSessionPtr = currentSessionPtr + pInfoSize;
+                    IntPtr currentSessionPtr = wtsSessionInfoPtr;
+                    Int32 pInfoSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
 
-                    if (isPreVistaOS)
+                    // Pre-Vista systems lack the WTSSessionInfo class, so only user and domain are
+                    // read there and logon and input times stay unset.
+                    bool isPreVistaOS = WinUtils.IsPreVistaOS();
+                    int bytesReturned;
+
+                    for (int forIdx = 0; forIdx < totalSessionCount; forIdx++)
                     {
-                        string userName = null;
-                        var dataPointer = IntPtr.Zero;
+                        var sessionInfo = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSessionPtr, typeof(WTS_SESSION_INFO));
+                        // Entries sit back to back in one native block, so the cursor steps by the
+                        // struct size.
+                        currentSessionPtr = currentSessionPtr + pInfoSize;
 
-                        if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSUserName, out dataPointer, out bytesReturned))
+                        if (isPreVistaOS)
                         {
-                            userName = Marshal.PtrToStringAnsi(dataPointer);
-                            // Each query buffer is freed right after copying, so one failed query
-                            // does not leak the other.
-                            WTSFreeMemory(dataPointer);
-                        }
+                            string userName = null;
+                            var dataPointer = IntPtr.Zero;
 
-                        string domainName = null;
-                        if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSDomainName, out dataPointer, out bytesReturned))
-                        {
-                            domainName = Marshal.PtrToStringAnsi(dataPointer);
-                            WTSFreeMemory(dataPointer);
-                        }
+                            if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSUserName, out dataPointer, out bytesReturned))
+                            {
+                                userName = Marshal.PtrToStringAnsi(dataPointer);
+                                // Each query buffer is freed right after copying, so one failed query
+                                // does not leak the other.
+                                WTSFreeMemory(dataPointer);
+                            }
 
-                        // Sessions with no user (services, listeners, disconnected consoles) are
-                        // skipped.
-                        if (string.IsNullOrEmpty(userName))
-                        {
+                            string domainName = null;
+                            if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSDomainName, out dataPointer, out bytesReturned))
+                            {
+                                domainName = Marshal.PtrToStringAnsi(dataPointer);
+                                WTSFreeMemory(dataPointer);
+                            }
+
+                            // Sessions with no user (services, listeners, disconnected consoles) are
+                            // skipped.
+                            if (string.IsNullOrEmpty(userName))
+                            {
+                                continue;
+                            }
+
+                            yield return new LoggedUserDetails()
+                            {
+                                UserName = userName,
+                                Domain = domainName,
+                                SessionId = sessionInfo.sessionId,                            
+                            };
+
                             continue;
                         }
 
+
+                        WTSINFO? wtsInfo = null;
+                        var dataPtr = IntPtr.Zero;
+
+                        if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSSessionInfo, out dataPtr, out bytesReturned))
+                        {
+                            wtsInfo = (WTSINFO)Marshal.PtrToStructure(dataPtr, typeof(WTSINFO));
+                            WTSFreeMemory(dataPtr);
+                        }
+
+                        string usrName = wtsInfo?.UserName;
+
+                        if (string.IsNullOrEmpty(usrName))
+                        {
+                            continue;
+                        }
+                    
                         yield return new LoggedUserDetails()
                         {
-                            UserName = userName,
-                            Domain = domainName,
-                            SessionId = sessionInfo.sessionId,                            
+                            SessionId = sessionInfo.sessionId,
+                            UserName = wtsInfo.Value.UserName,
+                            Domain = wtsInfo.Value.Domain,
+                            DisplayName = null,
+                            SessionName = wtsInfo.Value.WinStationName,
+                            LogonTime = wtsInfo.Value.GetLogonTime(),
+                            LastInputTime = wtsInfo.Value.GetLastInputTime()
                         };
-
-                        continue;
                     }
-
-
-                    WTSINFO? wtsInfo = null;
-                    var dataPtr = IntPtr.Zero;
-
-                    if (WTSQuerySessionInformation(IntPtr.Zero, sessionInfo.sessionId, WTS_INFO_CLASS.WTSSessionInfo, out dataPtr, out bytesReturned))
-                    {
-                        wtsInfo = (WTSINFO)Marshal.PtrToStructure(dataPtr, typeof(WTSINFO));
-                        WTSFreeMemory(dataPtr);
-                    }
-
-                    string usrName = wtsInfo?.UserName;
-
-                    if (string.IsNullOrEmpty(usrName))
-                    {
-                        continue;
-                    }
-                    
-                    yield return new LoggedUserDetails()
-                    {
-                        SessionId = sessionInfo.sessionId,
-                        UserName = wtsInfo.Value.UserName,
-                        Domain = wtsInfo.Value.Domain,
-                        DisplayName = null,
-                        SessionName = wtsInfo.Value.WinStationName,
-                        LogonTime = wtsInfo.Value.GetLogonTime(),
-                        LastInputTime = wtsInfo.Value.GetLastInputTime()
-                    };
                 }
-
-                // Runs only when enumeration is read to the end; a caller that stops early or
-                // disposes the enumerator skips this, leaving the session list unfreed.
-                WTSFreeMemory(wtsSessionInfoPtr);
+                finally
+                {
+                    // Frees the session list also when a caller stops early or disposes the enumerator.
+                    WTSFreeMemory(wtsSessionInfoPtr);
+                }
             }
         }
     }
