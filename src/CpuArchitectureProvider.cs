@@ -3,7 +3,7 @@ using System;
 
 internal sealed class CpuArchitectureProvider : ICpuArchitectureProvider
 {
-    public string GerArchString()
+    public string GetArchString()
     {
         // Shows the process's view: a 32-bit process on 64-bit Windows sees x86.
         return Environment.ExpandEnvironmentVariables("%PROCESSOR_ARCHITECTURE%");

@@ -25,7 +25,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
             CancellationToken cancellationToken)
         {
             // ToUpper below throws if the provider returns null.
-            string architectureString = myCpuArchitectureProvider.GerArchString();
+            string architectureString = myCpuArchitectureProvider.GetArchString();
             // Matching ignores case. IA64 is grouped with AMD64 as X64, and any unlisted string,
             // including an empty one, maps to Unknown instead of failing.
             AgentArchitectureType architectureType = architectureString.ToUpper() switch

@@ -45,7 +45,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.Services
 
     public interface ICpuArchitectureProvider
     {
-        string GerArchString();
+        string GetArchString();
     }
 
     public interface IFileInfoHelper
