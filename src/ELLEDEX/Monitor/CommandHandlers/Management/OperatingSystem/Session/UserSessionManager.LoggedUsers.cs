@@ -26,7 +26,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                 try
                 {
                     IntPtr currentSessionPtr = wtsSessionInfoPtr;
-                    Int32 pInfoSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
+                    Int32 sessionInfoSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
 
                     // Pre-Vista systems lack the WTSSessionInfo class, so only user and domain are
                     // read there and logon and input times stay unset.
@@ -38,7 +38,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                         var sessionInfo = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSessionPtr, typeof(WTS_SESSION_INFO));
                         // Entries sit back to back in one native block, so the cursor steps by the
                         // struct size.
-                        currentSessionPtr = currentSessionPtr + pInfoSize;
+                        currentSessionPtr = currentSessionPtr + sessionInfoSize;
 
                         if (isPreVistaOS)
                         {

@@ -12,13 +12,13 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
     {
         private static IEnumerable<LoggedUserDetails> EnumerateUserSessions()
         {
-            IntPtr hServer;
+            IntPtr sessionInfoPtr;
             // A zero server handle means the local machine; 0 and 1 are the reserved and version
             // values the API requires. If the call fails, nothing is yielded.
-            if (!WTSEnumerateSessions(IntPtr.Zero, 0, 1, out hServer, out var count)) yield break;
+            if (!WTSEnumerateSessions(IntPtr.Zero, 0, 1, out sessionInfoPtr, out var count)) yield break;
             try
             {
-                var ptr = hServer;
+                var ptr = sessionInfoPtr;
                 var size = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
                 for (var i = 0; i < count; i++)
                 {
@@ -31,7 +31,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                     // name and domain one at a time.
                     if (WinUtils.IsPreVistaOS())
                     {
-                        var wtsUserName = null as string;
+                        string wtsUserName = null;
                         if (WTSQuerySessionInformation(IntPtr.Zero, si.sessionId, WTS_INFO_CLASS.WTSUserName, out var buffer, out var _))
                         {
                             // The text is copied into a managed string before the native buffer is
@@ -39,7 +39,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
                             wtsUserName = Marshal.PtrToStringAnsi(buffer);
                             WTSFreeMemory(buffer);
                         }
-                        var wtsDomain = null as string;
+                        string wtsDomain = null;
                         if (WTSQuerySessionInformation(IntPtr.Zero, si.sessionId, WTS_INFO_CLASS.WTSDomainName, out buffer, out var _))
                         {
                             wtsDomain = Marshal.PtrToStringAnsi(buffer);
@@ -93,7 +93,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Management.OperatingSystem.Session
             {
                 // The session array is released however the enumeration ends, also when a caller stops
                 // early or disposes the enumerator.
-                WTSFreeMemory(hServer);
+                WTSFreeMemory(sessionInfoPtr);
             }
         }
     }
