@@ -417,7 +417,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     // The payload is cast to TResult, so the reply type must match the one
                     // requested or this throws.
                     tcs.TrySetResult((TResult)response);
-                    m_cache.TryRemove(operation.Id, out Action<object> callback); ;
+                    m_cache.TryRemove(operation.Id, out Action<object> callback);
                 };
 
         
@@ -456,13 +456,12 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
 	    {
 	        Action<object> callback; 
 	         
-	        var value = response;
 	        // Replies with an unknown or already completed Id are dropped.
-	        if (m_cache.TryGetValue(value.Id, out callback))
+	        if (m_cache.TryGetValue(response.Id, out callback))
 	        { 
 	            // The handler runs on a separate task so the incoming WCF call returns without
 	            // waiting for the continuations of the awaiting code.
-	            Task.Factory.StartNew(() => {  callback(value.Payload); });
+	            Task.Factory.StartNew(() => {  callback(response.Payload); });
             }
 	    }
 
