@@ -229,37 +229,37 @@ namespace ELLEDEX.Monitor.Common.Scheduling
                         {
                             var selectedDays = new List<string>();
                             
-                            if (((int)scheduleSubInterval & 0x1) == 0x1)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.sunday) == ScheduleFrequencySubIntervalType.sunday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867197));
                             }
 
-                            if (((int)scheduleSubInterval & 0x2) == 0x2)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.monday) == ScheduleFrequencySubIntervalType.monday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867172));
                             }
 
-                            if (((int)scheduleSubInterval & 0x4) == 0x4)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.tuesday) == ScheduleFrequencySubIntervalType.tuesday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867602));
                             }
 
-                            if (((int)scheduleSubInterval & 0x8) == 0x8)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.wednesday) == ScheduleFrequencySubIntervalType.wednesday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867586));
                             }
 
-                            if (((int)scheduleSubInterval & 0x10) == 0x10)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.thursday) == ScheduleFrequencySubIntervalType.thursday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867639));
                             }
 
-                            if (((int)scheduleSubInterval & 0x20) == 0x20)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.friday) == ScheduleFrequencySubIntervalType.friday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867622));
                             }
 
-                            if (((int)scheduleSubInterval & 0x40) == 0x40)
+                            if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.saturday) == ScheduleFrequencySubIntervalType.saturday)
                             {
                                 selectedDays.Add(ResourceStringDecoder.GetString(-735867627));
                             }
@@ -276,13 +276,13 @@ namespace ELLEDEX.Monitor.Common.Scheduling
 
                     break;
                 case 3:
-                    var singleOccurrence1 = schedule.Frequency == 1;
-                    summary.Append(singleOccurrence1 ? ResourceStringDecoder.GetString(-735867566) : string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867573), schedule.Frequency));
+                    var singleMonth = schedule.Frequency == 1;
+                    summary.Append(singleMonth ? ResourceStringDecoder.GetString(-735867566) : string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867573), schedule.Frequency));
                     summary.Append(ResourceStringDecoder.GetString(-735867476));
 
-                    if (((int)scheduleSubInterval & 0x80) == 0x80)
+                    if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.last_day) == ScheduleFrequencySubIntervalType.last_day)
                         summary.Append(ResourceStringDecoder.GetString(-735867461));
-                    else if (((int)scheduleSubInterval & 0x100) == 0x100)
+                    else if ((scheduleSubInterval & ScheduleFrequencySubIntervalType.second_to_last_day) == ScheduleFrequencySubIntervalType.second_to_last_day)
                         summary.Append(ResourceStringDecoder.GetString(-735867493));
                     else
                         summary.Append(string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867407), zonedStartDate.Day));
@@ -375,12 +375,12 @@ namespace ELLEDEX.Monitor.Common.Scheduling
 
         private static string GetWeekOfMonthString(ZonedDateTime date)
         {
-            int month = (date.Day / 7);
+            int weekOfMonth = (date.Day / 7);
             if (date.Day % 7 == 0)
-                month--;
+                weekOfMonth--;
 
             var offsetStrings = new[] {ResourceStringDecoder.GetString(-735867833), ResourceStringDecoder.GetString(-735867821), ResourceStringDecoder.GetString(-735867732), ResourceStringDecoder.GetString(-735867720), ResourceStringDecoder.GetString(-735867723)};
-            return string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867775), offsetStrings[month], date.DayOfWeek);
+            return string.Format(CultureInfo.CurrentCulture, ResourceStringDecoder.GetString(-735867775), offsetStrings[weekOfMonth], date.DayOfWeek);
         }
     }
 }
