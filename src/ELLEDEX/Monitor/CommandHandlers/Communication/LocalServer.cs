@@ -30,7 +30,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         /// <summary>
         /// Hash of the custom tray icon last applied
         /// </summary>
-        private string tryIconHash = string.Empty;
+        private string trayIconHash = string.Empty;
 
         /// <summary>
         /// The registered User Agents, keyed by their identifier
@@ -79,39 +79,39 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.RequestSupportDelegate loc1;
-                ILocalServerInternal.RequestSupportDelegate loc2;
-                ILocalServerInternal.RequestSupportDelegate loc3;
+                ILocalServerInternal.RequestSupportDelegate current;
+                ILocalServerInternal.RequestSupportDelegate snapshot;
+                ILocalServerInternal.RequestSupportDelegate updated;
                 // Lock-free add: combine against a snapshot, then publish only if the field still
                 // holds that snapshot. If another thread changed the field in between,
                 // CompareExchange returns the newer value and the loop retries with it, so no
                 // concurrent subscription is lost.
-                loc1 = this._OnRequestSupport;
+                current = this._OnRequestSupport;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RequestSupportDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRequestSupport, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RequestSupportDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRequestSupport, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.RequestSupportDelegate loc1;
-                ILocalServerInternal.RequestSupportDelegate loc2;
-                ILocalServerInternal.RequestSupportDelegate loc3;
+                ILocalServerInternal.RequestSupportDelegate current;
+                ILocalServerInternal.RequestSupportDelegate snapshot;
+                ILocalServerInternal.RequestSupportDelegate updated;
                 // Lock-free remove, mirroring the add: the loop retries until the field still
                 // holds the list this removal was computed from. Removing a handler that is not
                 // subscribed leaves the list unchanged.
-                loc1 = this._OnRequestSupport;
+                current = this._OnRequestSupport;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RequestSupportDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRequestSupport, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RequestSupportDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRequestSupport, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -123,35 +123,35 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.SendChatMessageDelegate loc1;
-                ILocalServerInternal.SendChatMessageDelegate loc2;
-                ILocalServerInternal.SendChatMessageDelegate loc3;
+                ILocalServerInternal.SendChatMessageDelegate current;
+                ILocalServerInternal.SendChatMessageDelegate snapshot;
+                ILocalServerInternal.SendChatMessageDelegate updated;
                 // Same compare-and-swap retry as the other event accessors, so subscribing from
                 // several threads needs no lock.
-                loc1 = this._OnSendChatMessage;
+                current = this._OnSendChatMessage;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SendChatMessageDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSendChatMessage, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SendChatMessageDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSendChatMessage, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.SendChatMessageDelegate loc1;
-                ILocalServerInternal.SendChatMessageDelegate loc2;
-                ILocalServerInternal.SendChatMessageDelegate loc3;
-                loc1 = this._OnSendChatMessage;
+                ILocalServerInternal.SendChatMessageDelegate current;
+                ILocalServerInternal.SendChatMessageDelegate snapshot;
+                ILocalServerInternal.SendChatMessageDelegate updated;
+                current = this._OnSendChatMessage;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SendChatMessageDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSendChatMessage, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SendChatMessageDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSendChatMessage, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
@@ -164,34 +164,34 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc1;
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc2;
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc3;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate current;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate snapshot;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnSendCtrlAltDelete;
+                current = this._OnSendCtrlAltDelete;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SendCtrlAltDeleteDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SendCtrlAltDeleteDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc1;
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc2;
-                ILocalServerInternal.SendCtrlAltDeleteDelegate loc3;
-                loc1 = this._OnSendCtrlAltDelete;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate current;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate snapshot;
+                ILocalServerInternal.SendCtrlAltDeleteDelegate updated;
+                current = this._OnSendCtrlAltDelete;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SendCtrlAltDeleteDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SendCtrlAltDeleteDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -203,33 +203,33 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc1;
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc2;
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc3;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate current;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate snapshot;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnRemoteControlAccessChange;
+                current = this._OnRemoteControlAccessChange;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.OnRemoteControlAccessChangeDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.OnRemoteControlAccessChangeDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc1;
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc2;
-                ILocalServerInternal.OnRemoteControlAccessChangeDelegate loc3;
-                loc1 = this._OnRemoteControlAccessChange;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate current;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate snapshot;
+                ILocalServerInternal.OnRemoteControlAccessChangeDelegate updated;
+                current = this._OnRemoteControlAccessChange;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.OnRemoteControlAccessChangeDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.OnRemoteControlAccessChangeDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -241,34 +241,34 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.ReportErrorsDelegate loc1;
-                ILocalServerInternal.ReportErrorsDelegate loc2;
-                ILocalServerInternal.ReportErrorsDelegate loc3;
+                ILocalServerInternal.ReportErrorsDelegate current;
+                ILocalServerInternal.ReportErrorsDelegate snapshot;
+                ILocalServerInternal.ReportErrorsDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnReportErrors;
+                current = this._OnReportErrors;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.ReportErrorsDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnReportErrors, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.ReportErrorsDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnReportErrors, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.ReportErrorsDelegate loc1;
-                ILocalServerInternal.ReportErrorsDelegate loc2;
-                ILocalServerInternal.ReportErrorsDelegate loc3;
-                loc1 = this._OnReportErrors;
+                ILocalServerInternal.ReportErrorsDelegate current;
+                ILocalServerInternal.ReportErrorsDelegate snapshot;
+                ILocalServerInternal.ReportErrorsDelegate updated;
+                current = this._OnReportErrors;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.ReportErrorsDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnReportErrors, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.ReportErrorsDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnReportErrors, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
@@ -278,33 +278,33 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.UnexpectedDelegate loc1;
-                ILocalServerInternal.UnexpectedDelegate loc2;
-                ILocalServerInternal.UnexpectedDelegate loc3;
+                ILocalServerInternal.UnexpectedDelegate current;
+                ILocalServerInternal.UnexpectedDelegate snapshot;
+                ILocalServerInternal.UnexpectedDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnUnexpected;
+                current = this._OnUnexpected;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.UnexpectedDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUnexpected, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.UnexpectedDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUnexpected, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.UnexpectedDelegate loc1;
-                ILocalServerInternal.UnexpectedDelegate loc2;
-                ILocalServerInternal.UnexpectedDelegate loc3;
-                loc1 = this._OnUnexpected;
+                ILocalServerInternal.UnexpectedDelegate current;
+                ILocalServerInternal.UnexpectedDelegate snapshot;
+                ILocalServerInternal.UnexpectedDelegate updated;
+                current = this._OnUnexpected;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.UnexpectedDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUnexpected, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.UnexpectedDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUnexpected, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -316,34 +316,34 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.RemoteControlReportEventDelegate loc1;
-                ILocalServerInternal.RemoteControlReportEventDelegate loc2;
-                ILocalServerInternal.RemoteControlReportEventDelegate loc3;
+                ILocalServerInternal.RemoteControlReportEventDelegate current;
+                ILocalServerInternal.RemoteControlReportEventDelegate snapshot;
+                ILocalServerInternal.RemoteControlReportEventDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnRemoteControlReportEvent;
+                current = this._OnRemoteControlReportEvent;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RemoteControlReportEventDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RemoteControlReportEventDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.RemoteControlReportEventDelegate loc1;
-                ILocalServerInternal.RemoteControlReportEventDelegate loc2;
-                ILocalServerInternal.RemoteControlReportEventDelegate loc3;
-                loc1 = this._OnRemoteControlReportEvent;
+                ILocalServerInternal.RemoteControlReportEventDelegate current;
+                ILocalServerInternal.RemoteControlReportEventDelegate snapshot;
+                ILocalServerInternal.RemoteControlReportEventDelegate updated;
+                current = this._OnRemoteControlReportEvent;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RemoteControlReportEventDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RemoteControlReportEventDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -355,33 +355,33 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc1;
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc2;
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc3;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate current;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate snapshot;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnRemoteControlConnectionSuccess;
+                current = this._OnRemoteControlConnectionSuccess;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc1;
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc2;
-                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate loc3;
-                loc1 = this._OnRemoteControlConnectionSuccess;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate current;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate snapshot;
+                ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate updated;
+                current = this._OnRemoteControlConnectionSuccess;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.OnRemoteControlConnectionSuccessDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -393,33 +393,33 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc1;
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc2;
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc3;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate current;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate snapshot;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnUserAgentUnregistered;
+                current = this._OnUserAgentUnregistered;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.UserAgentUnregisteredtEventDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.UserAgentUnregisteredtEventDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc1;
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc2;
-                ILocalServerInternal.UserAgentUnregisteredtEventDelegate loc3;
-                loc1 = this._OnUserAgentUnregistered;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate current;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate snapshot;
+                ILocalServerInternal.UserAgentUnregisteredtEventDelegate updated;
+                current = this._OnUserAgentUnregistered;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.UserAgentUnregisteredtEventDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.UserAgentUnregisteredtEventDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -431,36 +431,36 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc1;
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc2;
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc3;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate current;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate snapshot;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnRebootPromptActionSelected;
+                current = this._OnRebootPromptActionSelected;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RebootPromptActionSelectedDelegate)
-                        Delegate.Combine(loc2, value);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RebootPromptActionSelectedDelegate)
+                        Delegate.Combine(snapshot, value);
 
-                    loc1 = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, loc3, loc2);
+                    current = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc1;
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc2;
-                ILocalServerInternal.RebootPromptActionSelectedDelegate loc3;
-                loc1 = this._OnRebootPromptActionSelected;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate current;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate snapshot;
+                ILocalServerInternal.RebootPromptActionSelectedDelegate updated;
+                current = this._OnRebootPromptActionSelected;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RebootPromptActionSelectedDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RebootPromptActionSelectedDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
@@ -473,33 +473,33 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc1;
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc2;
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc3;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate current;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate snapshot;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnUserAgentRegistered;
+                current = this._OnUserAgentRegistered;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
             remove
             {
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc1;
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc2;
-                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate loc3;
-                loc1 = this._OnUserAgentRegistered;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate current;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate snapshot;
+                ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate updated;
+                current = this._OnUserAgentRegistered;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.RemoteControlUserAgentRegisteredDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
                 return;
             }
         }
@@ -511,34 +511,34 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         {
             add
             {
-                ILocalServerInternal.SessionEndingDelegate loc1;
-                ILocalServerInternal.SessionEndingDelegate loc2;
-                ILocalServerInternal.SessionEndingDelegate loc3;
+                ILocalServerInternal.SessionEndingDelegate current;
+                ILocalServerInternal.SessionEndingDelegate snapshot;
+                ILocalServerInternal.SessionEndingDelegate updated;
                 // Same compare-and-swap retry pattern as the other events.
-                loc1 = this._OnSessionEnding;
+                current = this._OnSessionEnding;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SessionEndingDelegate)Delegate.Combine(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSessionEnding, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SessionEndingDelegate)Delegate.Combine(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSessionEnding, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
             remove
             {
-                ILocalServerInternal.SessionEndingDelegate loc1;
-                ILocalServerInternal.SessionEndingDelegate loc2;
-                ILocalServerInternal.SessionEndingDelegate loc3;
-                loc1 = this._OnSessionEnding;
+                ILocalServerInternal.SessionEndingDelegate current;
+                ILocalServerInternal.SessionEndingDelegate snapshot;
+                ILocalServerInternal.SessionEndingDelegate updated;
+                current = this._OnSessionEnding;
                 do
                 {
-                    loc2 = loc1;
-                    loc3 = (ILocalServerInternal.SessionEndingDelegate)Delegate.Remove(loc2, value);
-                    loc1 = Interlocked.CompareExchange(ref this._OnSessionEnding, loc3, loc2);
+                    snapshot = current;
+                    updated = (ILocalServerInternal.SessionEndingDelegate)Delegate.Remove(snapshot, value);
+                    current = Interlocked.CompareExchange(ref this._OnSessionEnding, updated, snapshot);
                 }
-                while (loc1 != loc2);
+                while (current != snapshot);
 
                 return;
             }
@@ -1132,17 +1132,17 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
             TraceLog.Trace("HttpLocalServer", msg, logToFile);
         }
 
-        public void DefaultCustomTrayIcon(bool useCustomTrayIcon, string tryIconHash)
+        public void DefaultCustomTrayIcon(bool useCustomTrayIcon, string trayIconHash)
         {
             // The call is a no-op when both the flag and the hash are unchanged. A new hash with
             // the same flag still pushes to every agent, so a changed icon gets re-applied.
-            if(defaultCustomTrayIcon == useCustomTrayIcon && this.tryIconHash == tryIconHash)
+            if(defaultCustomTrayIcon == useCustomTrayIcon && this.trayIconHash == trayIconHash)
                 return;
 
             // The new defaults are stored before the push, so agents registering during the loop
             // already receive the new setting.
             this.defaultCustomTrayIcon = useCustomTrayIcon;
-            this.tryIconHash = tryIconHash;
+            this.trayIconHash = trayIconHash;
             List<string> userAgentIdentifiers = this.GetAllRegisteredUserAgentIdentifiers();
             foreach (var userAgentIdentifier in userAgentIdentifiers)
             {
