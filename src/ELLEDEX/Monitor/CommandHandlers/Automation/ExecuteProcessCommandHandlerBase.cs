@@ -39,9 +39,9 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
       /// </summary>
       protected virtual int ProcessTimeout => (int) TimeSpan.FromHours(1).TotalMilliseconds;
 
-      private ProcessStartInfo GetCreateProcessStartInfoForLocalUser(T request)
+      private ProcessStartInfo GetCreateProcessStartInfoForLocalUser(T parameters)
       {
-         var args = GetCreateProcessArgumentsForExecuteAsUser(request);
+         var args = GetCreateProcessArgumentsForExecuteAsUser(parameters);
          
          return args.ToProcessStartInfo();
       }
@@ -65,12 +65,12 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
          }
       }
 
-      private string StartProcessForLocalUser(T request)
+      private string StartProcessForLocalUser(T parameters)
       {
          var cancellationTokenSource = new CancellationTokenSource();
          try
          {
-            var startInfo = GetCreateProcessStartInfoForLocalUser(request);
+            var startInfo = GetCreateProcessStartInfoForLocalUser(parameters);
             // Output redirection requires UseShellExecute false, so this overrides whatever
             // ToProcessStartInfo chose for HideWindow.
             startInfo.StandardOutputEncoding = Encoding.UTF8;
@@ -82,11 +82,11 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
             {
                process.ProcessInstance.StartInfo = startInfo;
                process.Start();
-               Log(GetStartLogMessage(request));
+               Log(GetStartLogMessage(parameters));
 
                // When output is not captured, the task drains it so the process cannot block on a
                // full pipe, and returns null instead of an empty string.
-               Func<string> capture = request.CaptureOutput ? (Func<string>) (() => ReadStandardOutput(_processService.GetStandardOutput(process), cancellationTokenSource.Token)) : () => { _processService.GetStandardOutput(process).BaseStream.CopyTo(Stream.Null); return null; };
+               Func<string> capture = parameters.CaptureOutput ? (Func<string>) (() => ReadStandardOutput(_processService.GetStandardOutput(process), cancellationTokenSource.Token)) : () => { _processService.GetStandardOutput(process).BaseStream.CopyTo(Stream.Null); return null; };
                var captureAsync = Task<string>.Factory.StartNew(capture, cancellationTokenSource.Token);
                // Waits on the process again after capture ends; any exception is only logged, so
                // it never reaches the caller.
@@ -140,23 +140,23 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation
          var completedCircle = false;
          while (!stdOut.EndOfStream && !cancellation.IsCancellationRequested)
          {
-            var bytesRead = stdOut.ReadBlock(buffer, 0, OutputMaxLength);
+            var charsRead = stdOut.ReadBlock(buffer, 0, OutputMaxLength);
             // A short block, or a full one that the stream ends with, is the last. For example, if
             // the last read returns 100 chars after a full block, the result is buffer[100..]
             // followed by buffer[0..100].
-            if (bytesRead < OutputMaxLength || stdOut.EndOfStream)
+            if (charsRead < OutputMaxLength || stdOut.EndOfStream)
             {
                string processOutput;
                if (completedCircle)
                {
                   //The output is longer than the buffer. 
                   // Put the end before the beginning, lose a bit of data in the middle but we want the end.
-                  processOutput = new string(buffer, bytesRead, OutputMaxLength - bytesRead) +
-                                  new string(buffer, 0, bytesRead);
+                  processOutput = new string(buffer, charsRead, OutputMaxLength - charsRead) +
+                                  new string(buffer, 0, charsRead);
                }
                else
                {
-                  processOutput = new string(buffer, 0, bytesRead);
+                  processOutput = new string(buffer, 0, charsRead);
                }
 
                return processOutput.Replace(ResourceStringDecoder.GetString(-735859484), string.Empty) 
