@@ -37,18 +37,18 @@ namespace ELLEDEX.Monitor.CommandHandlers.Automation.GetVariableHandlers
             // bytes. A single Read call may return fewer than the buffer holds, and an empty file
             // gives an empty string.
             char[] buffer = new char[FileReadBuffer];
-            int bytesRead;
+            int charsRead;
             // File.OpenText reads as UTF-8 unless a byte order mark says otherwise. A missing file
             // throws and fails the command.
             using (StreamReader reader = File.OpenText(filePath))
             {
-                bytesRead = reader.Read(buffer, 0, FileReadBuffer);
+                charsRead = reader.Read(buffer, 0, FileReadBuffer);
             }
 
             return Task.FromResult(
                 new WorkflowVariable
                 {
-                    Value = new string(buffer, 0, bytesRead),
+                    Value = new string(buffer, 0, charsRead),
                     Type = WorkflowVariableType.String
                 });
         }
