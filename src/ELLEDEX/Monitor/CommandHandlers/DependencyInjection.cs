@@ -76,17 +76,17 @@ namespace ELLEDEX.Monitor.CommandHandlers
       // command value can exist in both sets without conflict.
       foreach(Type type in CommandHandler.AllTrackableHandlers)
       {
-        var attributes = type.GetCustomAttribute<CommandHandlerAttribute>();
+        var attribute = type.GetCustomAttribute<CommandHandlerAttribute>();
         // Registered under the command value from the type's CommandHandlerAttribute; a type
         // without that attribute yields null here and the registration throws. Two handlers
         // sharing a command make the later registration the one resolved by key.
-        builder.RegisterType(type).Keyed<TrackableCommandHandlerBase>(attributes.Command);
+        builder.RegisterType(type).Keyed<TrackableCommandHandlerBase>(attribute.Command);
       }
 
       foreach(Type type in CommandHandler.AllStandardHandlers)
       {
-        var attributes = type.GetCustomAttribute<CommandHandlerAttribute>();
-        builder.RegisterType(type).Keyed<ICommandHandler>(attributes.Command);
+        var attribute = type.GetCustomAttribute<CommandHandlerAttribute>();
+        builder.RegisterType(type).Keyed<ICommandHandler>(attribute.Command);
       }
 
       // Each variable-check handler is keyed by its GetVariableActionType value; an action type
