@@ -19,11 +19,10 @@ internal sealed class RsaSha256Algorithm : IJwtAlgorithm
         // The cast fails for a private key that is not CSP-backed, and a certificate without a
         // private key fails on the next line.
         RSACryptoServiceProvider rsaPrivateKey = (RSACryptoServiceProvider)_certificate.PrivateKey;
-        // 1 and 2 are the CSP key slots for exchange and signature keys.
         CspParameters p = new CspParameters
         {
             KeyContainerName = rsaPrivateKey.CspKeyContainerInfo.KeyContainerName,
-            KeyNumber = rsaPrivateKey.CspKeyContainerInfo.KeyNumber == KeyNumber.Exchange ? 1 : 2
+            KeyNumber = rsaPrivateKey.CspKeyContainerInfo.KeyNumber == KeyNumber.Exchange ? (int)KeyNumber.Exchange : (int)KeyNumber.Signature
         };
 
         // Signs through a fresh provider on the same key container.
