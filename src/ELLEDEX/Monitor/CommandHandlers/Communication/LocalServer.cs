@@ -94,7 +94,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRequestSupport, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -112,7 +111,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRequestSupport, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -136,8 +134,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSendChatMessage, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -152,8 +148,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSendChatMessage, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
         }
 
@@ -176,8 +170,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -192,7 +184,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSendCtrlAltDelete, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -215,7 +206,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -230,7 +220,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlAccessChange, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -253,8 +242,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnReportErrors, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -269,8 +256,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnReportErrors, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
         }
 
@@ -290,7 +275,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUnexpected, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -305,7 +289,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUnexpected, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -328,8 +311,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -344,7 +325,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlReportEvent, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -367,7 +347,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -382,7 +361,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRemoteControlConnectionSuccess, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -405,7 +383,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -420,7 +397,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUserAgentUnregistered, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -445,8 +421,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -461,8 +435,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnRebootPromptActionSelected, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
         }
 
@@ -485,7 +457,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
             remove
             {
@@ -500,7 +471,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnUserAgentRegistered, updated, snapshot);
                 }
                 while (current != snapshot);
-                return;
             }
         }
 
@@ -523,8 +493,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSessionEnding, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
             remove
             {
@@ -539,8 +507,6 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     current = Interlocked.CompareExchange(ref this._OnSessionEnding, updated, snapshot);
                 }
                 while (current != snapshot);
-
-                return;
             }
         }
 
@@ -690,22 +656,20 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
         /// </summary>
         public void UnregisterUserAgent(string userAgentIdentifier)
         {
-            string clientId = userAgentIdentifier;
-
             lock (this.userAgents.SyncRoot)
             {
-                if (this.userAgents.ContainsKey(clientId))
+                if (this.userAgents.ContainsKey(userAgentIdentifier))
                 {
                     // The session id is read before removal so it can still be logged afterwards.
-                    int sessionId = ((UserAgent)this.userAgents[clientId]).SessionId;
+                    int sessionId = ((UserAgent)this.userAgents[userAgentIdentifier]).SessionId;
 
                     // Remove it
-                    this.userAgents.Remove(clientId);
+                    this.userAgents.Remove(userAgentIdentifier);
 
                     Trace(
                         string.Format(
                             "User Agent [identifier: {0}, sessionId: {1}] unregistered.",
-                            clientId, 
+                            userAgentIdentifier, 
                             sessionId));
 
                     // In a background thread, call the OnUserAgentUnregistered event...
@@ -713,7 +677,7 @@ namespace ELLEDEX.Monitor.CommandHandlers.Communication
                     {
                         try
                         {
-                            this._OnUserAgentUnregistered(clientId);
+                            this._OnUserAgentUnregistered(userAgentIdentifier);
                         }
                         catch (Exception ex)
                         {
